@@ -1,19 +1,5 @@
 namespace AgentMcp.Core.Client;
 
-public enum AgentStatus
-{
-    Ok,
-
-    /// <summary>Agent is unreachable - connection refused, DNS failure, timeout.</summary>
-    Offline,
-
-    /// <summary>Agent is reachable but this particular thing is not on offer.</summary>
-    NotSupported,
-
-    /// <summary>Agent answered, but not in a way we can use.</summary>
-    Error,
-}
-
 /// <summary>
 /// Outcome of talking to an Agent server.
 ///

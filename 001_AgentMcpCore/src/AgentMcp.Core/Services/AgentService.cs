@@ -50,14 +50,14 @@ public sealed partial class AgentService
         var j = raw.Value!;
 
         return AgentResult<ServerInfo>.Ok(new ServerInfo(
-            ServerId: ServerId!,
+            Id: ServerId!,
             Name: Str(j, "name"),
             Version: Str(j, "version"),
-            Updating: Str(j, "unique"),
+            UniqueId: Str(j, "unique"),
             Armed: Bool(j, "armed"),
-            DeviceCount: Int(j, "devices"),
-            ActiveDevices: Int(j, "active"),
-            RecordingDevices: Int(j, "recording"),
+            Devices: Int(j, "devices"),
+            Active: Int(j, "active"),
+            Recording: Int(j, "recording"),
             RemoteAccess: Bool(j, "remoteAccess")));
     }
 
@@ -77,12 +77,12 @@ public sealed partial class AgentService
             if (j["limits"] is JsonObject limits)
                 maxWin = Int(limits, "filesWindowMax", 500);
             caps = new AgentCapabilities(
-                LegacyFallback: false,
-                Version: Str(j, "version"),
-                Platform: Str(j, "platform"),
-                Features: features,
-                FilesWindowMax: maxWin,
-                ApiCommands: ParseApiCatalog(j["api"]));
+                legacy: false,
+                version: Str(j, "version"),
+                platform: Str(j, "platform"),
+                features: features,
+                filesWindowMax: maxWin,
+                api: ParseApiCatalog(j["api"]));
         }
         else if (raw.Status == AgentStatus.Offline)
         {
@@ -168,10 +168,10 @@ public sealed partial class AgentService
                     }
                 }
                 list.Add(new AlertInfo(
-                    Id: Int(o, "id"), Ot: ot, Oid: oid, Time: time,
-                    Reason: Str(o, "reason"), Message: Str(o, "msg"), Detail: Str(o, "desc"),
-                    Triggers: Str(o, "tags").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
-                    AiLabels: ai, HasAiLabels: hasAi, Read: Bool(o, "read")));
+                    Id: Int(o, "id"), Ot: ot, Oid: oid, TimeUtc: time,
+                    Reason: Str(o, "reason"), Message: Str(o, "msg"), Description: Str(o, "desc"),
+                    Tags: Str(o, "tags").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                    AiLabels: ai, HasAi: hasAi, Read: Bool(o, "read")));
 
                 if (list.Count >= limit) break;
             }
@@ -203,18 +203,18 @@ public sealed partial class AgentService
     /// </summary>
     public Task<AgentResult<JsonNode>> CallApiAsync(
         ApiCommandInfo command,
-        DeviceInfo? device,
-        IReadOnlyDictionary<string, string>? args,
-        string? body,
-        CancellationToken ct)
+        DeviceInfo? device = null,
+        IReadOnlyDictionary<string, string>? query = null,
+        string? lines = null,
+        CancellationToken ct = default)
     {
         var oid = device?.Oid ?? 0;
         var ot = device?.Ot ?? 0;
         Dictionary<string, string>? q = null;
-        if (args is not null)
+        if (query is not null)
         {
             q = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var (k, v) in args)
+            foreach (var (k, v) in query)
             {
                 if (k.Equals("ot", StringComparison.OrdinalIgnoreCase) &&
                     int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedOt))
@@ -232,22 +232,23 @@ public sealed partial class AgentService
                 q[k] = v;
             }
         }
-        return _client.QueryAsync(command.Cmd, oid, ot, q, body, ct);
+        return _client.QueryAsync(command.Cmd, oid, ot, q, lines, ct);
     }
 
     // ---- devices --------------------------------------------------------
 
-    public async Task<AgentResult<IReadOnlyList<DeviceInfo>>> GetDevicesAsync(CancellationToken ct, bool force = false)
+    public async Task<AgentResult<IReadOnlyList<DeviceInfo>>> GetDevicesAsync(CancellationToken ct, bool force = false, bool includeDisabled = true)
     {
+        IReadOnlyList<DeviceInfo> Pick(IReadOnlyList<DeviceInfo> all) => includeDisabled ? all : all.Where(d => d.Enabled).ToList();
         if (!force && _devices is { } cached && DateTimeOffset.UtcNow - _devicesAt < DevicesTtl)
-            return AgentResult<IReadOnlyList<DeviceInfo>>.Ok(cached);
+            return AgentResult<IReadOnlyList<DeviceInfo>>.Ok(Pick(cached));
 
         await _cacheGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             // Another request may have filled it while we waited.
             if (!force && _devices is { } cachedAgain && DateTimeOffset.UtcNow - _devicesAt < DevicesTtl)
-                return AgentResult<IReadOnlyList<DeviceInfo>>.Ok(cachedAgain);
+                return AgentResult<IReadOnlyList<DeviceInfo>>.Ok(Pick(cachedAgain));
 
             var raw = await _client.CommandAsync("getobjects", ct: ct).ConfigureAwait(false);
             if (!raw.IsOk) return raw.Cast<IReadOnlyList<DeviceInfo>>();
@@ -270,7 +271,7 @@ public sealed partial class AgentService
                         Ot: Int(obj, "typeID"),
                         Oid: Int(obj, "id"),
                         Name: Str(obj, "name"),
-                        Online: data is not null && Bool(data, "online"),
+                        Enabled: data is not null && Bool(data, "online"),
                         Connected: data is not null && Bool(data, "connected"),
                         Connecting: data is not null && Bool(data, "connecting"),
                         Recording: data is not null && Bool(data, "recording"),
@@ -289,7 +290,7 @@ public sealed partial class AgentService
 
             _devices = list;
             _devicesAt = DateTimeOffset.UtcNow;
-            return AgentResult<IReadOnlyList<DeviceInfo>>.Ok(list);
+            return AgentResult<IReadOnlyList<DeviceInfo>>.Ok(Pick(list));
         }
         finally
         {
@@ -539,7 +540,7 @@ public sealed partial class AgentService
             }
 
         return AgentResult<RecordingFrames>.Ok(new RecordingFrames(
-            File: ev.Filename,
+            Filename: ev.Filename,
             DurationSeconds: Double(j, "duration", ev.DurationSeconds),
             Selection: Str(j, "selection"),
             Frames: frames));
@@ -585,7 +586,7 @@ public sealed partial class AgentService
                 if (node is JsonObject o) frames.Add((Double(o, "offset"), Int(o, "motion")));
 
         return AgentResult<RecordingSheet>.Ok(new RecordingSheet(
-            File: ev.Filename,
+            Filename: ev.Filename,
             DurationSeconds: Double(j, "duration", ev.DurationSeconds),
             Selection: Str(j, "selection"),
             Frames: frames,
@@ -637,8 +638,8 @@ public sealed partial class AgentService
 
         return AgentResult<OverviewSheet>.Ok(new OverviewSheet(
             Jpeg: jpeg,
-            Resolved: resolved,
-            Error: resolved.All(x => x) ? null : "frame extraction failed on the Agent"));
+            TileOk: resolved,
+            FirstFailure: resolved.All(x => x) ? null : "frame extraction failed on the Agent"));
     }
 
     /// <summary>
@@ -698,8 +699,8 @@ public sealed partial class AgentService
             To: TryParseTime(Str(j, "to"), out var t) ? t : to,
             Bucket: Str(j, "bucket"),
             Devices: devices,
-            Recordings: totals is null ? devices.Sum(x => x.Recordings) : Int(totals, "recordings"),
-            Alerts: totals is null ? devices.Sum(x => x.Alerts) : Int(totals, "alerts"),
+            TotalRecordings: totals is null ? devices.Sum(x => x.Recordings) : Int(totals, "recordings"),
+            TotalAlerts: totals is null ? devices.Sum(x => x.Alerts) : Int(totals, "alerts"),
             Busiest: busiest));
     }
 
@@ -888,7 +889,7 @@ public sealed partial class AgentService
     /// becomes a failure with that message.
     /// </summary>
     public async Task<AgentResult<JsonNode>> RuleCommandAsync(
-        string cmd, IReadOnlyDictionary<string, string>? args, string? body, CancellationToken ct, bool quiet = false)
+        string cmd, IReadOnlyDictionary<string, string>? args = null, string? body = null, CancellationToken ct = default, bool quiet = false)
     {
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<JsonNode>();
@@ -919,6 +920,25 @@ public sealed partial class AgentService
     // ---- parsing helpers ------------------------------------------------
 
     /// <summary>
+    /// A UTC window sure to hold the start of the recording a file name records. Agent names
+    /// recordings with its own local date and time, and its zone is not known here, so the
+    /// window spans every offset a zone can have (UTC-12 to UTC+14), rounded out to a day
+    /// each side. A name without a date gives everything up to now.
+    /// </summary>
+    private static (DateTimeOffset From, DateTimeOffset To) GuessWindowFromFilename(string filename)
+    {
+        var m = FileTimeRegex().Match(filename);
+        if (!m.Success || !DateTime.TryParseExact(m.Value, "yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out var local))
+            return (DateTimeOffset.UnixEpoch, DateTimeOffset.UtcNow.AddDays(1));
+        var asUtc = new DateTimeOffset(DateTime.SpecifyKind(local, DateTimeKind.Utc));
+        return (asUtc.AddDays(-1), asUtc.AddDays(1));
+    }
+
+    [System.Text.RegularExpressions.GeneratedRegex(@"\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2}")]
+    private static partial System.Text.RegularExpressions.Regex FileTimeRegex();
+
+    /// <summary>
     /// An events-stream row into an <see cref="EventInfo"/>. A row that cannot be identified (no
     /// timestamp, no filename) is not an event and is skipped rather than invented.
     /// </summary>
@@ -944,13 +964,13 @@ public sealed partial class AgentService
             StartUtc: new DateTime(c, DateTimeKind.Utc),
             // dd when present, otherwise d.
             DurationSeconds: Double(o, "dd", Double(o, "d")),
-            Timelapse: Int(o, "ca") == 1,
-            Ai: Int(o, "ai") == 1,
-            HasMotion: Int(o, "tl") == 1,
+            Alert: Int(o, "ca") == 1,
+            AiAlert: Int(o, "ai") == 1,
+            Timelapse: Int(o, "tl") == 1,
             Archived: Int(o, "ar") == 1,
             Locked: Int(o, "l") == 1,
             Tags: tags,
-            MotionAreaPixels: Int(o, "ma"),
+            MaxAlarm: Int(o, "ma"),
             SizeBytes: Long(o, "sb"));
         return true;
     }

@@ -288,7 +288,7 @@ public sealed class ReadTools
 
         limit = Math.Clamp(limit, 1, DefaultEventLimit);
         var page = await svc.GetEventsAsync(query.From, query.To, query.Device, query.Kind, query.Offset,
-            limit, ct, thumbnails: false, labels: labels, allLabels: all_labels);
+            limit, ct, ascending: false, labels: labels, allLabels: all_labels);
         if (!page.IsOk)
         {
             return ToolResults.Failure(page, svc.ServerId);
@@ -374,7 +374,7 @@ public sealed class ReadTools
         }
 
         var page = await svc.GetEventsAsync(query.From, query.To, query.Device, query.Kind, query.Offset,
-            OverviewPageSize, ct, thumbnails: true, labels: labels, allLabels: all_labels);
+            OverviewPageSize, ct, ascending: true, labels: labels, allLabels: all_labels);
         if (!page.IsOk)
         {
             return ToolResults.Failure(page, svc.ServerId);
