@@ -214,7 +214,7 @@ unsafe static class GPUEncoders
                 hwType = AVHWDeviceType.AV_HWDEVICE_TYPE_QSV;
                 break;
             case "RKMPP":
-                hwType = AVHWDeviceType.AV_HWDEVICE_TYPE_RKMPP;
+                hwType = ffmpeg.av_hwdevice_find_type_by_name("rkmpp");
                 pixelFormat = AVPixelFormat.AV_PIX_FMT_DRM_PRIME;
                 break;
             case "VAAPI":

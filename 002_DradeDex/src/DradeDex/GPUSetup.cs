@@ -38,6 +38,23 @@ public static class QsvRuntime
             return _mfxQueryVersion;
         }
     }
+
+    /// <summary>
+    /// The oneVPL API version of a QSV device's session, or null when it cannot be read.
+    /// </summary>
+    public static unsafe (int Major, int Minor)? QueryVersion(AVBufferRef* qsvDevice)
+    {
+        var queryVersion = Resolve();
+        if (queryVersion == null || qsvDevice == null)
+            return null;
+        // AVQSVDeviceContext, the device's hwctx, starts with its mfxSession.
+        nint session = *(nint*)((AVHWDeviceContext*)qsvDevice->data)->hwctx;
+        uint version;
+        if (queryVersion(session, &version) != 0) // MFX_ERR_NONE
+            return null;
+        // mfxVersion: Minor in the low 16 bits, Major in the high 16.
+        return ((int)(version >> 16), (int)(version & 0xFFFF));
+    }
 }
 
 public static class GPUSetup
@@ -48,5 +65,50 @@ public static class GPUSetup
     public static void RejectDynamicPool()
     {
         _dynamicPoolRejected = true;
+    }
+
+    /// <summary>
+    /// Creates the hardware device and frame pool for ctx and returns one surface to upload into.
+    /// A QSV runtime that supports it gets a dynamic pool (dynamicPool reports it) until one is rejected.
+    /// Throws on failure.
+    /// </summary>
+    public static unsafe AVFrame* AttachHwFrames(AVCodecContext* ctx, string name, AVHWDeviceType hwType, AVPixelFormat hwPixFmt, AVBufferRef* device, out bool dynamicPool, AVDictionary* options)
+    {
+        dynamicPool = false;
+        AVBufferRef* dev = device != null ? ffmpeg.av_buffer_ref(device) : null;
+        if (dev == null && ffmpeg.av_hwdevice_ctx_create(&dev, hwType, null, options, 0) < 0)
+            throw new ApplicationException($"{name}: cannot create the hardware device");
+        AVBufferRef* frames = ffmpeg.av_hwframe_ctx_alloc(dev);
+        ffmpeg.av_buffer_unref(&dev);
+        if (frames == null)
+            throw new ApplicationException($"{name}: cannot allocate the frame pool");
+        try
+        {
+            var pool = (AVHWFramesContext*)frames->data;
+            pool->format = hwPixFmt;
+            pool->sw_format = AVPixelFormat.AV_PIX_FMT_NV12;
+            pool->width = ctx->width;
+            pool->height = ctx->height;
+            var version = hwType == AVHWDeviceType.AV_HWDEVICE_TYPE_QSV && !_dynamicPoolRejected ? QsvRuntime.QueryVersion(pool->device_ref) : null;
+            dynamicPool = version.HasValue && QsvRuntime.SupportsDynamicPool(version.Value);
+            pool->initial_pool_size = dynamicPool ? 0 : 20;
+            if (ffmpeg.av_hwframe_ctx_init(frames) < 0)
+                throw new ApplicationException($"{name}: frame pool rejected");
+
+            AVFrame* hwFrame = ffmpeg.av_frame_alloc();
+            if (ffmpeg.av_hwframe_get_buffer(frames, hwFrame, 0) < 0)
+            {
+                ffmpeg.av_frame_free(&hwFrame);
+                throw new ApplicationException($"{name}: cannot allocate a surface");
+            }
+            ctx->hw_frames_ctx = ffmpeg.av_buffer_ref(frames);
+            ctx->pix_fmt = hwPixFmt;
+            ctx->sw_pix_fmt = AVPixelFormat.AV_PIX_FMT_NV12;
+            return hwFrame;
+        }
+        finally
+        {
+            ffmpeg.av_buffer_unref(&frames);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using SIPSorcery.Net;
 using System;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -21,6 +22,50 @@ namespace RTC
             stunServer.STUNSecondaryRequestInTraceEvent += (localEndPoint, fromEndPoint, stunMessage) => { logCallback?.Invoke($"sec recv {localEndPoint}<-{fromEndPoint}: {stunMessage}", EventArgs.Empty); };
             stunServer.STUNPrimaryResponseOutTraceEvent += (localEndPoint, fromEndPoint, stunMessage) => { logCallback?.Invoke($"pri send {localEndPoint}->{fromEndPoint}: {stunMessage}", EventArgs.Empty); };
             stunServer.STUNSecondaryResponseOutTraceEvent += (localEndPoint, fromEndPoint, stunMessage) => { logCallback?.Invoke($"sec send {localEndPoint}->{fromEndPoint}: {stunMessage}", EventArgs.Empty); };
+        }
+
+        /// <summary>
+        /// Starts the internal STUN server on the two UDP ports, or keeps it
+        /// running when it already listens on them.
+        /// </summary>
+        public static bool Start(int port1, int port2, EventHandler log)
+        {
+            using (_stateLock.EnterScope())
+            {
+                logCallback = log;
+                if (!IsValidPort(port1) || !IsValidPort(port2))
+                {
+                    logCallback?.Invoke($"Invalid internal STUN Server ports {port1}, {port2}", EventArgs.Empty);
+                    return false;
+                }
+                if (_stunServerEnabled && port1 == _port1 && port2 == _port2)
+                    return true;
+
+                StopLocked();
+                try
+                {
+                    var primaryEndPoint = new IPEndPoint(IPAddress.Any, port1);
+                    var secondaryEndPoint = new IPEndPoint(IPAddress.Any, port2);
+                    primarySTUNListener = new STUNListener(primaryEndPoint);
+                    secondarySTUNListener = new STUNListener(secondaryEndPoint);
+                    stunServer = new STUNServer(primaryEndPoint, primarySTUNListener.Send, secondaryEndPoint, secondarySTUNListener.Send);
+                    primarySTUNListener.MessageReceived += stunServer.STUNPrimaryReceived;
+                    secondarySTUNListener.MessageReceived += stunServer.STUNSecondaryReceived;
+                    EnableLogger();
+                }
+                catch (SocketException excp)
+                {
+                    logCallback?.Invoke("Exception AgentSTUNServer Start. " + excp.Message, EventArgs.Empty);
+                    primarySTUNListener?.Close();
+                    StopLocked();
+                    return false;
+                }
+                _port1 = port1;
+                _port2 = port2;
+                _stunServerEnabled = true;
+                logCallback?.Invoke("Start internal STUN Server", EventArgs.Empty);
+                return true;
+            }
         }
 
         /// <summary>
