@@ -141,7 +141,7 @@ public sealed class RelayAgentClient : IAgentClient
         // NotSupported from the relay means "no live connection" (not_connected /
         // node_unavailable), not a wire-API gap — re-locate once: this is how a server
         // that reconnected to a different node right now still gets an answer.
-        if (first.Status != AgentStatus.NotSupported) return first;
+        if (first.Status != AgentStatus.NotSupported || first.Message is not ("not_connected" or "node_unavailable")) return first;
 
         var why = first.Message == "node_unavailable" ? "its comms node is busy or draining"
                                                       : "not connected to its comms node";
@@ -150,7 +150,7 @@ public sealed class RelayAgentClient : IAgentClient
             return AgentResult<JsonNode>.Offline(endpoint.LastSeen ?? _lastAnswer, why);
 
         var second = await PostAsync(again, cmd, oid, ot, body, ct).ConfigureAwait(false);
-        return second.Status == AgentStatus.NotSupported
+        return second.Status == AgentStatus.NotSupported && second.Message is "not_connected" or "node_unavailable"
             ? AgentResult<JsonNode>.Offline(again.LastSeen ?? _lastAnswer, why) : second;
     }
 
