@@ -23,7 +23,7 @@ internal sealed class AgentState
         _start = start;
         (_files, _alerts) = Seed.History(start, _devices);
         _analytics = new Analytics(start);
-        _rules = new Rules(start);
+        _rules = new Rules(start, _devices);
     }
 
     private static DateTimeOffset Now => DateTimeOffset.UtcNow;
@@ -432,12 +432,12 @@ internal sealed class AgentState
         var toMs = Num(args, "toMs", Now.ToUnixTimeMilliseconds());
         DateTimeOffset to = DateTimeOffset.FromUnixTimeMilliseconds(toMs),
             from = DateTimeOffset.FromUnixTimeMilliseconds(Num(args, "fromMs", toMs - 86_400_000));
-        var bucket = Arg(args, "bucket") is "hour" or "day" ? Arg(args, "bucket") : "";
+        var bucket = Arg(args, "bucket") is "hour" or "day" ? Arg(args, "bucket") : to - from <= TimeSpan.FromDays(3) ? "hour" : "day";
         var devices = Num(args, "oid", 0) > 0
             ? _devices.Where(d => d.Oid == Num(args, "oid", 0) && d.Ot == Num(args, "ot", 2)).ToList()
             : _devices;
 
-        // Buckets start on the local hour or midnight; the busiest one is by hour when no bucket was asked for.
+        // Buckets start on the local hour or midnight; unasked, by hour for windows up to 3 days, by day beyond.
         Func<DateTimeOffset, DateTimeOffset> floor = t =>
         {
             var l = TimeZoneInfo.ConvertTime(t, TimeZoneInfo.Local);
@@ -472,12 +472,9 @@ internal sealed class AgentState
                 ["alert_reasons"] = Histogram(als.Select(a => a.Reason)),
                 ["alert_labels"] = Histogram(als.SelectMany(a => (a.Ai ?? []).Where(x => !x.Ignored && !x.Vetoed && !x.Static)
                                                                               .Select(x => x.Label))),
-                ["buckets"] = new JsonArray(bucket.Length == 0 ? [] : starts.Select(s => (JsonNode)new JsonObject
-                {
-                    ["start"] = Iso(s),
-                    ["recordings"] = recs.Count(r => floor(r.Start) == s),
-                    ["alerts"] = als.Count(a => floor(a.Utc) == s),
-                }).ToArray()),
+                ["buckets"] = new JsonArray(starts.Select(s => (Start: s, Recordings: recs.Count(r => floor(r.Start) == s), Alerts: als.Count(a => floor(a.Utc) == s)))
+                    .Where(b => b.Recordings + b.Alerts > 0)
+                    .Select(b => (JsonNode)new JsonObject { ["start"] = Iso(b.Start), ["recordings"] = b.Recordings, ["alerts"] = b.Alerts }).ToArray()),
             };
             list.Add(row);
         }

@@ -40,12 +40,13 @@ internal sealed class Rules
         ("TAG", "tag the recording", "tag", ""),
     ];
 
-    private readonly List<Device> _devices = Seed.Devices();
+    private readonly List<Device> _devices;
     private readonly List<JsonObject> _rules = [];
     private int _next;
 
-    public Rules(DateTimeOffset start)
+    public Rules(DateTimeOffset start, List<Device> devices)
     {
+        _devices = devices;
         var (rule, _, _) = Compile((JsonObject)JsonNode.Parse("""
             {"instruction":"Tell me when a parcel is left at the front door","origin":"user","devices":[{"ot":2,"oid":1}],"scope":null,
              "what":{"event":"objectfound","tags":["package"]},"then":[{"type":"PM","param1":"A parcel at {NAME}"}],"when":{},"guards":{"maxruns":1}}

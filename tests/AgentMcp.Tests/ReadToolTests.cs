@@ -110,6 +110,18 @@ public class ReadToolTests(McpServer server) : IClassFixture<McpServer>
         var devices = summary.GetProperty("devices").EnumerateArray().ToList();
         Assert.Equal(SeedNames.Order(), devices.Select(d => S(d, "name")!).Order());
         Assert.True(summary.TryGetProperty("busiest", out _));
+
+        // Unasked, the bucket is the hour up to 3 days and the day beyond; buckets with nothing in them are left out.
+        Assert.Equal("hour", S(summary, "bucket"));
+        foreach (var d in devices.Where(d => d.GetProperty("recordings").GetInt32() + d.GetProperty("alerts").GetInt32() > 0))
+        {
+            var buckets = d.GetProperty("buckets").EnumerateArray()
+                .Select(b => (Recordings: b.GetProperty("recordings").GetInt32(), Alerts: b.GetProperty("alerts").GetInt32())).ToList();
+            Assert.All(buckets, b => Assert.True(b.Recordings + b.Alerts > 0));
+            Assert.Equal((d.GetProperty("recordings").GetInt32(), d.GetProperty("alerts").GetInt32()),
+                (buckets.Sum(b => b.Recordings), buckets.Sum(b => b.Alerts)));
+        }
+        Assert.Equal("day", S(await server.Json("get_activity_summary", new { from = to.AddDays(-4).ToString("o") }), "bucket"));
     }
 
     [Fact(Timeout = 60_000)]

@@ -65,5 +65,20 @@ public class RuleToolTests(McpServer server) : IClassFixture<McpServer>
         var device = Assert.Single(options.GetProperty("devices").EnumerateArray());
         Assert.Equal("2:2", S(device, "id"));
         Assert.Equal(["Gate", "Garage"], device.GetProperty("ptz_presets").EnumerateArray().Select(p => p.GetString()));
+
+        // What control_api changes, rules see: the warnings close once the user does what they say.
+        var horse = new { instruction = "Tell me when a horse is at the front door or the garage", devices = new[] { "Front Door", "Garage" },
+                          @event = "objectfound", tags = new[] { "horse" }, max_runs = 1, preview = true };
+        Assert.Equal(["Garage is switched off: the rule cannot fire on it until it is switched on.",
+                      "Front Door does not look for 'horse' now: add it with control_api setaifind add=horse.",
+                      "Object detection is off on Garage: turn it on with control_api objectdetecton.",
+                      "Garage does not look for 'horse' now: add it with control_api setaifind add=horse."],
+            (await server.Json("create_rule", horse)).GetProperty("warnings").EnumerateArray().Select(w => w.GetString()));
+        foreach (var call in new object[] { new { cmd = "switchon", device = "Garage" }, new { cmd = "objectdetecton", device = "Garage" },
+                                            new { cmd = "setaifind", args = new { add = "horse" } } })
+            Assert.False((await server.Call("control_api", call)).IsError);
+        Assert.Empty((await server.Json("create_rule", horse)).GetProperty("warnings").EnumerateArray());
+        var front = Assert.Single((await server.Json("describe_rule_options", new { devices = new[] { "Front Door" } })).GetProperty("devices").EnumerateArray());
+        Assert.Contains("horse", front.GetProperty("finds").EnumerateArray().Select(f => f.GetString()));
     }
 }
