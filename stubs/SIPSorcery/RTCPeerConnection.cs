@@ -266,6 +266,8 @@ namespace SIPSorcery.Net
                 if (track.Kind == SDPMediaTypesEnum.video)
                     m.Extensions.TryGetValue(TransportCcUri, out _transportCcId);
             }
+            if (!media.Exists(m => m.Accepted.Count > 0))
+                return SetDescriptionResultEnum.Error; // no offered audio or video shares a format with the tracks
             _remoteMedia = media;
 
             if (media.Exists(m => m.Kind == "video"))

@@ -101,6 +101,8 @@ public class RTCConnectionTests : IDisposable
     [InlineData("")]
     [InlineData("oversized")]
     [InlineData("not an SDP offer")]
+    [InlineData("v=0\r\no=- 1 2 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\nm=audio 9 UDP/TLS/RTP/SAVPF 96\r\na=mid:0\r\na=rtpmap:96 G726-32/8000\r\n"
+                + "m=video 9 UDP/TLS/RTP/SAVPF 45\r\na=mid:1\r\na=rtpmap:45 AV1/90000\r\n")]
     public async Task RefusedOfferClosesTheConnectionWithoutAnswer(string offer)
     {
         await _connection.OnOfferRequest(offer == "oversized" ? Offer + new string('x', 1 << 20) : offer, null!);
