@@ -58,6 +58,8 @@ public class UpdaterTests : Run
         File.WriteAllText(Path.Combine(Services, "Agent"), "Stopped");
         Directory.CreateDirectory(Path.Combine(Dir, "Plugins", "Gates"));
         File.WriteAllText(Path.Combine(Dir, "Plugins", "Gates", "old.dll"), "old");
+        Zip(Path.Combine(Dir, "Plugins", "Gates", "previous.zip"), "Previous.dll");
+        Thread.Sleep(100); // the newest zip is the one installed
         Zip(Path.Combine(Dir, "Plugins", "Gates", "gates.zip"), "Gates.dll");
 
         Updater("-plugins", "-service");
@@ -65,6 +67,18 @@ public class UpdaterTests : Run
         Assert.Equal(["Gates.dll"], Directory.GetFiles(Path.Combine(Dir, "Plugins", "Gates")).Select(Path.GetFileName));
         Assert.Equal("new Gates.dll", Text("Plugins/Gates/Gates.dll"));
         Assert.Equal("Running", File.ReadAllText(Path.Combine(Services, "Agent")));
+    }
+
+    [Fact]
+    public void Keeps_the_update_zip_when_a_file_cannot_be_replaced()
+    {
+        Directory.CreateDirectory(Path.Combine(Dir, "version.txt")); // in the way of the zip's file
+        Zip(Path.Combine(Dir, "update.zip"), "version.txt");
+
+        Updater("-64");
+
+        Assert.True(File.Exists(Path.Combine(Dir, "update.zip")));
+        Assert.Contains("Giving up on: " + Dir + "/version.txt", Log);
     }
 
     [Fact]

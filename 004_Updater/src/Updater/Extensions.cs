@@ -16,7 +16,7 @@ public static class Extensions
             originalString = originalString.Substring(0, startIndex) + newValue +
                              originalString.Substring(startIndex + oldValue.Length);
 
-            startIndex += newValue.Length;
+            startIndex += newValue?.Length ?? 0;
         }
 
         return originalString;

@@ -74,13 +74,27 @@ internal class Program
         else
         {
             Log("Starting " + ExePath + "Agent.exe");
-            Process.Start(ExePath + "Agent.exe");
+            try
+            {
+                Process.Start(ExePath + "Agent.exe");
+            }
+            catch (Exception ex)
+            {
+                Log("Error: " + ex.Message);
+            }
         }
 
         if ((_startTray) & (!_service))
         {
             Log("Start tray app");
-            Process.Start(ExePath + "AgentTray.exe");
+            try
+            {
+                Process.Start(ExePath + "AgentTray.exe");
+            }
+            catch (Exception ex)
+            {
+                Log("Error: " + ex.Message);
+            }
         }
         try
         {
@@ -256,6 +270,7 @@ internal class Program
                             if (i == 5)
                             {
                                 Log("Giving up on: " + destinationPath);
+                                throw; // the zip is kept, so the update can be retried
                             }
                         }
                     }
@@ -279,9 +294,11 @@ internal class Program
         foreach (var plugin in plugins)
         {
             Log("Checking: " + plugin);
-            var updates = Directory.GetFiles(plugin, "*.zip");
+            var updates = Directory.GetFiles(plugin, "*.zip").OrderByDescending(f => File.GetCreationTime(f));
             foreach (var update in updates)
             {
+                if (!File.Exists(update))
+                    continue; // deleted with the other files when the newest zip was installed
                 Log("Found: " + update);
                 var zi = new FileInfo(update);
                 var zdir = zi.Directory.FullName;
@@ -307,15 +324,15 @@ internal class Program
                 }
 
                 Log("Unzipping " + zi.Name + " to " + zdir);
-                Unzip(zdir, zi.Name);
                 try
                 {
+                    Unzip(zdir, zi.Name);
                     Log("Deleting " + update);
                     File.Delete(update);
                 }
                 catch (Exception ex)
                 {
-                    Log("Error deleting plugin zip: " + ex.Message);
+                    Log("Error installing plugin zip: " + ex.Message);
                 }
             }
         }
