@@ -52,6 +52,7 @@ namespace AgentController
                 if (service.Status == desiredStatus) return;
                 System.Threading.Thread.Sleep(500);
             }
+            throw new TimeoutException("Service " + service.ServiceName + " did not reach " + desiredStatus + " within " + timeoutSeconds + " seconds.");
         }
     }
 }
