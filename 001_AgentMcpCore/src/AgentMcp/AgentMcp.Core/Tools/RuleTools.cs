@@ -320,7 +320,7 @@ public sealed class RuleTools
             evaluation = !(timedRule || intervalRule)
                 ? $"This rule asks the vision AI a question every time '{@event}' fires on {(scoped ? scope!.Trim() : string.Join(", ", names))} (at most {ph} calls per hour). " +
                   "Tell the user it costs an AI call per trigger and that small details (exact car model, colour at night on infrared) are not always reliable."
-                : $"This rule looks at {(scoped ? scope!.Trim() : string.Join(", ", names))} {(timedRule ? $"at {at_time}" : $"every {every_minutes} minutes")} and asks the vision AI the question - one AI call each time it runs{(intervalRule ? $", about {Math.Max(1, 60 / every_minutes!.Value)} an hour" : "")}. " +
+                : $"This rule looks at {(scoped ? scope!.Trim() : string.Join(", ", names))} {(timedRule ? $"at {at_time}" : $"every {every_minutes} minutes")} and asks the vision AI the question - one AI call each time it runs{(intervalRule ? every_minutes > 60 ? $", about {1440 / every_minutes} a day" : $", about {Math.Max(1, 60 / every_minutes!.Value)} an hour" : "")}. " +
                   $"It acts only on a clear {act_on.ToUpperInvariant()}; if the AI cannot tell (dark, infrared, view blocked) nothing happens. Tell the user.";
         }
 
