@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using FFmpeg.AutoGen;
 using RTC;
 using SIPSorceryMedia.Abstractions;
@@ -198,8 +199,7 @@ public unsafe class FFmpegVideoEncoder : IDisposable
                     input = _hwFrame;
                 }
                 input->pts = _pts++;
-                input->pict_type = keyFrame || _forceKeyFrame ? AVPictureType.AV_PICTURE_TYPE_I : AVPictureType.AV_PICTURE_TYPE_NONE;
-                _forceKeyFrame = false;
+                input->pict_type = Interlocked.Exchange(ref _forceKeyFrame, false) | keyFrame ? AVPictureType.AV_PICTURE_TYPE_I : AVPictureType.AV_PICTURE_TYPE_NONE;
                 Check(ffmpeg.avcodec_send_frame(_ctx, input), "avcodec_send_frame");
 
                 int length = 0;

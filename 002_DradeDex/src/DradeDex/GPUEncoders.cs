@@ -103,8 +103,8 @@ unsafe static class GPUEncoders
         int bitRate = owner.SetupH264Encoder(ctx, false, true);
 
         // Mirror ffmpeg.c open_output_file()
-        ffmpeg.av_opt_set_int(ctx->priv_data, "qmin", 10, 0);
-        ffmpeg.av_opt_set_int(ctx->priv_data, "qmax", 48, 0);
+        ffmpeg.av_opt_set_int(ctx, "qmin", 10, 0);
+        ffmpeg.av_opt_set_int(ctx, "qmax", 48, 0);
         ctx->pix_fmt = AVPixelFormat.AV_PIX_FMT_YUV420P;
         ctx->max_b_frames = 0; // Critical: HWAccel only supports I/P frames (no B-frames)
         if (encoder.Contains("nvenc"))
