@@ -73,12 +73,12 @@ public sealed class LocalHttpAgentClient : IAgentClient
         var path = BuildRelative("q.json", query);
 
         // Send the body as a JSON POST when one is given, otherwise a plain GET.
-        HttpRequestMessage HttpMessage(HttpMethod httpMethod) => new(httpMethod, path)
+        var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, path)
         {
             Content = body is null ? null : new StringContent(body, Encoding.UTF8, "application/json"),
         };
 
-        return GetJsonAsync(HttpMessage(body is null ? HttpMethod.Get : HttpMethod.Post), cmd, ct);
+        return GetJsonAsync(request, cmd, ct);
     }
 
     public async Task<AgentResult<byte[]>> GetImageAsync(string kind, IReadOnlyDictionary<string, string>? args = null, CancellationToken ct = default)
@@ -86,8 +86,8 @@ public sealed class LocalHttpAgentClient : IAgentClient
         // Only the snapshot kinds below are mapped to an endpoint; anything else is rejected.
         var relative = kind switch
         {
-            "grab"      => "grab.jpg",
-            "filethumb" => "filethumb.jpg",
+            ImageKinds.Grab      => "grab.jpg",
+            ImageKinds.FileThumb => "filethumb.jpg",
             _           => "",
         };
         if (relative.Length == 0)

@@ -12,6 +12,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using AgentMcp.Core.Model;
 using Microsoft.Extensions.Logging;
 
 namespace AgentMcp.Core.Client;
@@ -42,7 +43,7 @@ public sealed class RelayClientOptions
     public string? RelaySecret { get; set; }
 
     /// <summary>Tier this client asks for. Passed through the relay untouched.</summary>
-    public string Scope { get; set; } = "read";
+    public string Scope { get; set; } = ApiTiers.Read;
 
     /// <summary>How long the Agent gets to answer once the command is relayed.</summary>
     public int TimeoutMs { get; set; } = 12000;
@@ -112,7 +113,7 @@ public sealed class RelayAgentClient : IAgentClient
             }
         }
 
-        var result = await CallAsync(AppendArgs("getimage", pairs), oid, 2, null, ct).ConfigureAwait(false);
+        var result = await CallAsync(AppendArgs("getimage", pairs), oid, ObjectTypes.Camera, null, ct).ConfigureAwait(false);
         return AgentResponseParser.ExtractJpeg(result);
     }
 

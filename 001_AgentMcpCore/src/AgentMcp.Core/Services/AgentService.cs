@@ -110,7 +110,7 @@ public sealed partial class AgentService
             if (cmd.Length == 0) continue;
             // Skip unknown tier strings rather than guessing one.
             var rawTier = Str(o, "tier").Trim().ToLowerInvariant();
-            if (rawTier is not "read" and not "control" and not "configure")
+            if (rawTier is not ApiTiers.Read and not ApiTiers.Control and not ApiTiers.Configure)
                 continue;
             list.Add(new ApiCommandInfo(cmd, rawTier, Str(o, "args"), Str(o, "desc")));
         }
@@ -326,8 +326,8 @@ public sealed partial class AgentService
         // Bare number: oid, preferring cameras over microphones.
         if (int.TryParse(r, CultureInfo.InvariantCulture, out var bare))
         {
-            var match = all.FirstOrDefault(d => d.Ot == 2 && d.Oid == bare)
-                       ?? all.FirstOrDefault(d => d.Ot == 1 && d.Oid == bare);
+            var match = all.FirstOrDefault(d => d.Ot == ObjectTypes.Camera && d.Oid == bare)
+                       ?? all.FirstOrDefault(d => d.Ot == ObjectTypes.Microphone && d.Oid == bare);
             return match is not null
                 ? AgentResult<DeviceInfo>.Ok(match)
                 : AgentResult<DeviceInfo>.Error($"No device with id {bare}. Use list_devices.");
@@ -338,8 +338,8 @@ public sealed partial class AgentService
         if (byName.Count == 1) return AgentResult<DeviceInfo>.Ok(byName[0]);
         if (byName.Count > 1)
         {
-            var cam = byName.FirstOrDefault(d => d.Ot == 2);
-            if (cam is not null && byName.Count(d => d.Ot == 2) == 1) return AgentResult<DeviceInfo>.Ok(cam);
+            var cam = byName.FirstOrDefault(d => d.Ot == ObjectTypes.Camera);
+            if (cam is not null && byName.Count(d => d.Ot == ObjectTypes.Camera) == 1) return AgentResult<DeviceInfo>.Ok(cam);
             return AgentResult<DeviceInfo>.Error(
                 $"Ambiguous device name '{r}': {string.Join(", ", byName.Select(d => d.Id))}. Use the id.");
         }
@@ -403,7 +403,7 @@ public sealed partial class AgentService
             filter["tagsand"] = allLabels;
         }
 
-        var rows = new JsonObject
+        var request = new JsonObject
         {
             ["objects"] = objects,
             ["offset"] = Math.Max(0, offset),
@@ -414,7 +414,7 @@ public sealed partial class AgentService
             ["tl"] = -1,
             ["filter"] = filter
         };
-        var body = rows.ToJsonString();
+        var body = request.ToJsonString();
 
         var raw = await _client.QueryAsync("files-window", body: body, ct: ct).ConfigureAwait(false);
         if (!raw.IsOk) return raw.Cast<EventPage>();
@@ -468,7 +468,7 @@ public sealed partial class AgentService
     /// </summary>
     public async Task<AgentResult<byte[]>> GetSnapshotAsync(DeviceInfo device, int maxSide, CancellationToken ct)
     {
-        if (device.Ot != 2)
+        if (device.Ot != ObjectTypes.Camera)
             return AgentResult<byte[]>.Error($"{device.Id} is a {device.Kind}; snapshots need a camera.");
 
         maxSide = Math.Clamp(maxSide, 128, 2000);
@@ -494,7 +494,7 @@ public sealed partial class AgentService
             ["backColor"] = "0,0,0"
         };
 
-        var img = await _client.GetImageAsync("grab", query, ct).ConfigureAwait(false);
+        var img = await _client.GetImageAsync(ImageKinds.Grab, query, ct).ConfigureAwait(false);
         if (img.Status == AgentStatus.Error && device.Status != "online")
             return AgentResult<byte[]>.Error($"Camera '{device.Name}' is not delivering frames right now (status: {device.Status}).");
         return img;
@@ -509,7 +509,7 @@ public sealed partial class AgentService
     {
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<RecordingFrames>();
-        if (!caps.Value!.Supports("recordingframes"))
+        if (!caps.Value!.Supports(AgentCapabilities.FeatureRecordingFrames))
             return AgentResult<RecordingFrames>.NotSupported(
                 "frame extraction needs an Agent with the 'recordingframes' command " +
                 "(connected: " + caps.Value.Version + ").");
@@ -558,7 +558,7 @@ public sealed partial class AgentService
     {
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<RecordingSheet>();
-        if (!caps.Value!.Supports("sheets"))
+        if (!caps.Value!.Supports(AgentCapabilities.FeatureSheets))
             return AgentResult<RecordingSheet>.NotSupported(
                 "this Agent composites no sheets (needs 8.0.3+)");
 
@@ -604,7 +604,7 @@ public sealed partial class AgentService
 
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<OverviewSheet>();
-        if (!caps.Value!.Supports("sheets"))
+        if (!caps.Value!.Supports(AgentCapabilities.FeatureSheets))
             return AgentResult<OverviewSheet>.NotSupported(
                 "the overview needs Agent DVR 8.0.3 or later (connected: " + caps.Value.Version +
                 "); use get_events for the list");
@@ -651,7 +651,7 @@ public sealed partial class AgentService
     {
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<ActivitySummary>();
-        if (!caps.Value!.Supports("activitySummary"))
+        if (!caps.Value!.Supports(AgentCapabilities.FeatureActivitySummary))
             return AgentResult<ActivitySummary>.NotSupported(
                 "the activity summary needs Agent DVR 8.0.3 or later (connected: " + caps.Value.Version +
                 "); use get_events and get_alerts instead");
@@ -691,8 +691,8 @@ public sealed partial class AgentService
 
         ActivityBucket? busiest = null;
         var totals = j["totals"] as JsonObject;
-        if (totals?["busiest"] is JsonObject busy && TryParseTime(Str(busy, "start"), out var bs2))
-            busiest = new ActivityBucket(bs2, Int(busy, "recordings"), Int(busy, "alerts"));
+        if (totals?["busiest"] is JsonObject busy && TryParseTime(Str(busy, "start"), out var busiestStart))
+            busiest = new ActivityBucket(busiestStart, Int(busy, "recordings"), Int(busy, "alerts"));
 
         return AgentResult<ActivitySummary>.Ok(new ActivitySummary(
             From: TryParseTime(Str(j, "from"), out var f) ? f : from,
@@ -726,12 +726,12 @@ public sealed partial class AgentService
         int sheetWidth,
         CancellationToken ct)
     {
-        if (device.Ot != 2)
+        if (device.Ot != ObjectTypes.Camera)
             return AgentResult<TimelineSheet>.Error($"{device.Id} is a {device.Kind}; the timeline needs a camera.");
 
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<TimelineSheet>();
-        if (!caps.Value!.Supports("timelineSheet"))
+        if (!caps.Value!.Supports(AgentCapabilities.FeatureTimelineSheet))
             return AgentResult<TimelineSheet>.NotSupported(
                 "the timeline needs Agent DVR 8.0.3 or later (connected: " + caps.Value.Version +
                 "); use get_events_overview instead");
@@ -765,7 +765,7 @@ public sealed partial class AgentService
 
         return AgentResult<TimelineSheet>.Ok(new TimelineSheet(
             From: TryParseTime(Str(j, "from"), out var f) ? f : from,
-            To: TryParseTime(Str(j, "to"), out var tto) ? tto : to,
+            To: TryParseTime(Str(j, "to"), out var parsedTo) ? parsedTo : to,
             Jpeg: jpeg,
             Tiles: tiles));
     }
@@ -780,7 +780,7 @@ public sealed partial class AgentService
             ["oid"] = ev.Oid.ToString(CultureInfo.InvariantCulture),
             ["fn"] = name
         };
-        return _client.GetImageAsync("filethumb", query, ct);
+        return _client.GetImageAsync(ImageKinds.FileThumb, query, ct);
     }
 
     /// <summary>A link that opens the recording in the Agent's web client.</summary>
@@ -893,13 +893,13 @@ public sealed partial class AgentService
     {
         var caps = await GetCapabilitiesAsync(ct).ConfigureAwait(false);
         if (!caps.IsOk) return caps.Cast<JsonNode>();
-        if (!caps.Value!.Supports("rules"))
+        if (!caps.Value!.Supports(AgentCapabilities.FeatureRules))
             return AgentResult<JsonNode>.NotSupported(
                 "rules need Agent DVR 8.0.7 or later (connected: " + caps.Value.Version + ")");
 
         // Rules about something not happening need their own capability; an Agent without it
         // would not honour them.
-        if (quiet && !caps.Value.Supports("rulesQuiet"))
+        if (quiet && !caps.Value.Supports(AgentCapabilities.FeatureRulesQuiet))
             return AgentResult<JsonNode>.NotSupported(
                 "rules about something not happening (quiet_minutes, quiet_since) need a newer " +
                 "Agent DVR than the one connected (" + caps.Value.Version + "). " +
@@ -909,7 +909,7 @@ public sealed partial class AgentService
         if (!raw.IsOk) return raw;
 
         // Some routes answer with an error string in the body; surface it as the failure.
-        if (raw.Value is JsonObject o && o["error"] is JsonValue ev && ev.TryGetValue<string>(out var msg)
+        if (raw.Value is JsonObject o && o["error"] is JsonValue errorValue && errorValue.TryGetValue<string>(out var msg)
             && !string.IsNullOrEmpty(msg))
             return AgentResult<JsonNode>.Error(msg);
 
@@ -946,7 +946,7 @@ public sealed partial class AgentService
     {
         ev = null;
         // The event time is .NET UTC ticks.
-        if (!long.TryParse(Str(o, "c"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var c))
+        if (!long.TryParse(Str(o, "c"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ticks))
             return false;
 
         var fn = Str(o, "fn");
@@ -961,7 +961,7 @@ public sealed partial class AgentService
             Ot: Int(o, "ot"),
             Oid: Int(o, "oid"),
             Filename: fn,
-            StartUtc: new DateTime(c, DateTimeKind.Utc),
+            StartUtc: new DateTime(ticks, DateTimeKind.Utc),
             // dd when present, otherwise d.
             DurationSeconds: Double(o, "dd", Double(o, "d")),
             Alert: Int(o, "ca") == 1,

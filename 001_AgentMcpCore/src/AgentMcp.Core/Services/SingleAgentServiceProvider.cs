@@ -2,7 +2,7 @@ using AgentMcp.Core.Client;
 
 namespace AgentMcp.Core.Services;
 
-/// <summary>Resolves agents for consumer clients. T1-02 ships the single-agent provider (one
+/// <summary>Resolves agents for consumer clients. The single-agent provider serves one (one
 /// client, <c>server</c> selector ignored; <c>list_servers</c> returns one entry).</summary>
 public interface IAgentServiceProvider
 {

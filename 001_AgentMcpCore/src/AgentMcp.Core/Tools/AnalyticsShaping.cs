@@ -92,7 +92,7 @@ internal static class AnalyticsShaping
         }
         var tz = TimeSpan.FromMinutes(Math.Clamp(Num(totals, "tz"), -900, 900));
 
-        var zone = InZoneNow(live);
+        var nowInZone = InZoneNow(live);
         var cameras = new JsonArray();
         foreach (var camera in Cameras(sources, cameraOid))
         {
@@ -120,17 +120,17 @@ internal static class AnalyticsShaping
                     }
                     if (buckets)
                     {
-                        byMetric.TryGetValue(((int)Num(s, "id"), "lineright"), out var at);
-                        byMetric.TryGetValue(((int)Num(s, "id"), "lineleft"), out var back);
-                        var began = new SortedSet<long>((at?.Keys ?? (IEnumerable<long>)Array.Empty<long>()).Concat(back?.Keys ?? (IEnumerable<long>)Array.Empty<long>()));
+                        byMetric.TryGetValue(((int)Num(s, "id"), "lineright"), out var inward);
+                        byMetric.TryGetValue(((int)Num(s, "id"), "lineleft"), out var outward);
+                        var began = new SortedSet<long>((inward?.Keys ?? (IEnumerable<long>)Array.Empty<long>()).Concat(outward?.Keys ?? (IEnumerable<long>)Array.Empty<long>()));
                         var entries = new JsonArray();
                         foreach (var time in began)
                         {
                             entries.Add(new JsonObject
                             {
                                 ["start"] = Local(time),
-                                ["inward"] = Math.Round(at?.GetValueOrDefault(time) ?? 0),
-                                ["outward"] = Math.Round(back?.GetValueOrDefault(time) ?? 0),
+                                ["inward"] = Math.Round(inward?.GetValueOrDefault(time) ?? 0),
+                                ["outward"] = Math.Round(outward?.GetValueOrDefault(time) ?? 0),
                             });
                         }
                         if (entries.Count > 0)
@@ -159,8 +159,8 @@ internal static class AnalyticsShaping
                         ["name"] = ZoneName(s),
                         ["visits"] = Math.Round(entries),
                     };
-                    var finished = current && zone.TryGetValue((ident, (int)Num(s, "number")), out var now) ? now : 0;
-                    var dwelt = Math.Max(0, entries - finished);
+                    var stillInZone = current && nowInZone.TryGetValue((ident, (int)Num(s, "number")), out var now) ? now : 0;
+                    var dwelt = Math.Max(0, entries - stillInZone);
                     if (dwelt > 0 && seconds > 0)
                     {
                         zoneLine["average_seconds_in_zone"] = Math.Round(seconds / dwelt, 1);
@@ -175,20 +175,20 @@ internal static class AnalyticsShaping
                     }
                     if (current && live is not null)
                     {
-                        zoneLine["in_zone_now"] = finished;
+                        zoneLine["in_zone_now"] = stillInZone;
                     }
                     if (buckets && byMetric.TryGetValue(((int)Num(s, "id"), "zoneentries"), out var history))
                     {
-                        var entries2 = new JsonArray();
+                        var visitBuckets = new JsonArray();
                         foreach (var bucket in history)
                         {
-                            entries2.Add(new JsonObject
+                            visitBuckets.Add(new JsonObject
                             {
                                 ["start"] = Local(bucket.Key),
                                 ["visits"] = Math.Round(bucket.Value),
                             });
                         }
-                        zoneLine["buckets"] = entries2;
+                        zoneLine["buckets"] = visitBuckets;
                     }
                     zones.Add(zoneLine);
                 }
@@ -244,19 +244,19 @@ internal static class AnalyticsShaping
             {
                 continue;
             }
-            var cameraOid2 = (int)Num(current, "oid");
-            if (cameraOid.HasValue && cameraOid.Value != cameraOid2)
+            var oid = (int)Num(current, "oid");
+            if (cameraOid.HasValue && cameraOid.Value != oid)
             {
                 continue;
             }
             var ident = Str(current, "cameraIdent");
-            var camera = Sources(sources).ToList();
-            var camName = Str(camera.FirstOrDefault(s => Str(s, "kind") == "camera" && Str(s, "cameraIdent") == ident), "camera");
+            var allSources = Sources(sources).ToList();
+            var camName = Str(allSources.FirstOrDefault(s => Str(s, "kind") == "camera" && Str(s, "cameraIdent") == ident), "camera");
 
             var entry = new JsonObject
             {
                 ["name"] = camName.Length > 0 ? camName : null,
-                ["device"] = "2:" + cameraOid2,
+                ["device"] = "2:" + oid,
                 ["running"] = Flag(current, "running"),
                 ["in_view_now"] = (int)Num(current, "total"),
             };
@@ -268,17 +268,17 @@ internal static class AnalyticsShaping
                     continue;
                 }
                 var number = (int)Num(zone, "zone");
-                var name = camera.FirstOrDefault(s => Str(s, "kind") == "zone" && Str(s, "cameraIdent") == ident && (int)Num(s, "number") == number && Flag(s, "current"));
-                var line = new JsonObject
+                var zoneSource = allSources.FirstOrDefault(s => Str(s, "kind") == "zone" && Str(s, "cameraIdent") == ident && (int)Num(s, "number") == number && Flag(s, "current"));
+                var zoneEntry = new JsonObject
                 {
-                    ["name"] = name is not null ? ZoneName(name) : number > 0 ? "Zone " + number : "Whole frame",
+                    ["name"] = zoneSource is not null ? ZoneName(zoneSource) : number > 0 ? "Zone " + number : "Whole frame",
                     ["count"] = (int)Num(zone, "count"),
                 };
                 if (zone["labels"] is JsonObject labels && labels.Count > 0)
                 {
-                    line["by_class"] = labels.DeepClone();
+                    zoneEntry["by_class"] = labels.DeepClone();
                 }
-                zones.Add(line);
+                zones.Add(zoneEntry);
             }
             if (zones.Count > 0)
             {
@@ -393,7 +393,7 @@ internal static class AnalyticsShaping
                 entry["limit"] = (type == "dwell" ? "longer than " : Str(alert, "when") == "atmost" ? "at or below " : "at or above ")
                     + Num(alert, "value").ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + unit;
             }
-            var classes = Arr(alert["labels"]).Select(l => l is JsonValue v && v.TryGetValue<string>(out var t) ? t ?? "" : "").Where(t => t.Length > 0).ToList();
+            var classes = Texts(alert["labels"]);
             if (classes.Count > 0)
             {
                 entry["classes"] = string.Join(", ", classes);
@@ -557,62 +557,62 @@ internal static class AnalyticsShaping
             var camera = Str(trap, "camera");
             var first = LineLabel(counters, camera, Str(trap, "first"));
             var second = LineLabel(counters, camera, Str(trap, "second"));
-            var rows2 = new List<(long Time, double Speed, bool Forward)>();
+            var passings = new List<(long Time, double Speed, bool Forward)>();
             foreach (var item in Arr(reply?["rows"]).OfType<JsonArray>())
             {
                 if (item.Count < 3 || Value(item[1]) <= 0)
                 {
                     continue;
                 }
-                rows2.Add(((long)Value(item[0]), Value(item[1]) * factor, Value(item[2]) != 0));
+                passings.Add(((long)Value(item[0]), Value(item[1]) * factor, Value(item[2]) != 0));
             }
 
-            var line = new JsonObject
+            var measurement = new JsonObject
             {
                 ["name"] = Str(trap, "name"),
                 ["camera"] = CameraLabel(counters, camera),
                 ["between"] = first + " and " + second,
                 ["distance_metres"] = Num(trap, "distance"),
-                ["timed"] = rows2.Count,
+                ["timed"] = passings.Count,
             };
-            if (rows2.Count > 0)
+            if (passings.Count > 0)
             {
-                var values = rows2.Select(p => p.Speed).OrderBy(v => v).ToList();
-                line["average"] = R(values.Average());
-                line["median"] = R(Percentile(values, 50));
-                line["percentile_85"] = R(Percentile(values, 85));
-                line["fastest"] = R(values[^1]);
-                line["slowest"] = R(values[0]);
+                var values = passings.Select(p => p.Speed).OrderBy(v => v).ToList();
+                measurement["average"] = R(values.Average());
+                measurement["median"] = R(Percentile(values, 50));
+                measurement["percentile_85"] = R(Percentile(values, 85));
+                measurement["fastest"] = R(values[^1]);
+                measurement["slowest"] = R(values[0]);
                 var directions = new JsonArray();
                 foreach (var forward in new[] { true, false })
                 {
-                    var its = rows2.Where(p => p.Forward == forward).Select(p => p.Speed).ToList();
-                    if (its.Count == 0)
+                    var directionSpeeds = passings.Where(p => p.Forward == forward).Select(p => p.Speed).ToList();
+                    if (directionSpeeds.Count == 0)
                     {
                         continue;
                     }
                     directions.Add(new JsonObject
                     {
                         ["direction"] = forward ? first + " to " + second : second + " to " + first,
-                        ["timed"] = its.Count,
-                        ["average"] = R(its.Average()),
-                        ["fastest"] = R(its.Max()),
+                        ["timed"] = directionSpeeds.Count,
+                        ["average"] = R(directionSpeeds.Average()),
+                        ["fastest"] = R(directionSpeeds.Max()),
                     });
                 }
-                line["by_direction"] = directions;
-                var toll = new JsonArray();
-                foreach (var passing in rows2.OrderByDescending(p => p.Speed).Take(5))
+                measurement["by_direction"] = directions;
+                var fastestFew = new JsonArray();
+                foreach (var passing in passings.OrderByDescending(p => p.Speed).Take(5))
                 {
-                    toll.Add(new JsonObject
+                    fastestFew.Add(new JsonObject
                     {
                         ["time"] = time(passing.Time),
                         ["speed"] = R(passing.Speed),
                         ["direction"] = passing.Forward ? first + " to " + second : second + " to " + first,
                     });
                 }
-                line["fastest_few"] = toll;
+                measurement["fastest_few"] = fastestFew;
             }
-            traps.Add(line);
+            traps.Add(measurement);
         }
         return new JsonObject { ["unit"] = mph ? "mph" : "km/h", ["measurements"] = traps };
     }
@@ -667,17 +667,17 @@ internal static class AnalyticsShaping
         {
             speeds.Add(SpeedInWords(counters, node));
         }
-        var styles = new JsonArray();
-        foreach (var style in Texts(counters?["classes"]))
+        var classes = new JsonArray();
+        foreach (var className in Texts(counters?["classes"]))
         {
-            styles.Add(style);
+            classes.Add(className);
         }
         return new JsonObject
         {
             ["cameras"] = cameras,
             ["occupancy_counters"] = occupancy,
             ["speed_measurements"] = speeds,
-            ["classes"] = styles,
+            ["classes"] = classes,
             ["speed_unit"] = Str(counters, "speedunit") == "mph" ? "mph" : "km/h",
         };
     }
@@ -886,7 +886,7 @@ internal static class AnalyticsShaping
         {
             return Fail("name is required: the counter's or speed measurement's name from get_analytics_setup.");
         }
-        var matches = new List<(JsonObject, string)>();
+        var matches = new List<(JsonObject Item, string Kind)>();
         if (kind != "speed")
         {
             matches.AddRange(Arr(counters?["counters"]).OfType<JsonObject>()
@@ -914,11 +914,11 @@ internal static class AnalyticsShaping
         }
         if (matches.Count > 1)
         {
-            return Fail(matches.Select(f => f.Item2).Distinct().Count() > 1
+            return Fail(matches.Select(f => f.Kind).Distinct().Count() > 1
                 ? "'" + name + "' is the name of both an occupancy counter and a speed measurement: say which with kind ('counter' or 'speed')."
                 : "More than one is called '" + name + "': rename one in the web UI (Analytics > Counters) or delete it there.");
         }
-        return (Str(matches[0].Item1, "id"), matches[0].Item2, Str(matches[0].Item1, "name"), null);
+        return (Str(matches[0].Item, "id"), matches[0].Kind, Str(matches[0].Item, "name"), null);
 
         (string? Id, string? Kind, string? DisplayName, string? Problem) Fail(string error) => (null, null, null, error);
     }
@@ -985,7 +985,7 @@ internal static class AnalyticsShaping
 
         if (add?.Count > 0 || remove?.Count > 0)
         {
-            var keep = Arr(existing["lines"]).OfType<JsonObject>().Select(l => (Str(l, "camera"), Str(l, "line"), Str(l, "in") == "left")).ToList();
+            var keep = Arr(existing["lines"]).OfType<JsonObject>().Select(l => (Camera: Str(l, "camera"), Line: Str(l, "line"), Left: Str(l, "in") == "left")).ToList();
             foreach (var (line, adding) in (remove ?? []).Select(x => (x, false)).Concat((add ?? []).Select(x => (x, true))))
             {
                 var target = CameraByOid(counters, line.Oid);
@@ -999,7 +999,7 @@ internal static class AnalyticsShaping
                 {
                     return (null, problem);
                 }
-                var kept = keep.FindIndex(p => p.Item1 == ident && p.Item2 == Str(pick, "line"));
+                var kept = keep.FindIndex(p => p.Camera == ident && p.Line == Str(pick, "line"));
                 if (!adding)
                 {
                     if (kept < 0)
@@ -1326,8 +1326,8 @@ internal static class AnalyticsShaping
         };
 
         var crossing = type is "line" or "tailgating";
-        var scene = "";
-        (JsonObject? records, string? narration, string? problem) Miss(string error) => (null, null, error);
+        var narration = "";
+        (JsonObject? Reply, string? Narration, string? Problem) Miss(string error) => (null, null, error);
         if (type is "occupancy" or "speed")
         {
             var kind = type == "occupancy" ? "counters" : "traps";
@@ -1342,7 +1342,7 @@ internal static class AnalyticsShaping
                     : "counter must name the " + counterWord + ": " + string.Join(", ", found.Select(c => "'" + Str(c, "name") + "'")) + ".");
             }
             made["counter"] = Str(picked, "id");
-            scene = Str(picked, "name");
+            narration = Str(picked, "name");
         }
         else
         {
@@ -1366,7 +1366,7 @@ internal static class AnalyticsShaping
                     return Miss(problem!);
                 }
                 made["source"] = Str(pick, "line");
-                scene = CameraLabel(counters, ident) + " - " + LineName(pick);
+                narration = CameraLabel(counters, ident) + " - " + LineName(pick);
             }
             else
             {
@@ -1379,7 +1379,7 @@ internal static class AnalyticsShaping
                         return Miss(camera + " has no zones drawn, so there is no zone '" + zone.Trim() + "': leave zone out to watch its whole view, or draw the zone first (Analytics > Cameras in the web UI).");
                     }
                     made["source"] = "all";
-                    scene = CameraLabel(counters, ident) + " - whole view";
+                    narration = CameraLabel(counters, ident) + " - whole view";
                 }
                 else
                 {
@@ -1389,7 +1389,7 @@ internal static class AnalyticsShaping
                         return Miss(problem!);
                     }
                     made["source"] = "z" + (int)Num(pick, "number");
-                    scene = CameraLabel(counters, ident) + " - " + ZoneName(pick);
+                    narration = CameraLabel(counters, ident) + " - " + ZoneName(pick);
                 }
             }
         }
@@ -1494,7 +1494,7 @@ internal static class AnalyticsShaping
         }
         made["actions"] = arr;
 
-        return (AsParsed(made), scene, null);
+        return (AsParsed(made), narration, null);
     }
 
     /// <summary>

@@ -59,13 +59,13 @@ internal static class ApiCalls
             // Analytics configuration has its own dedicated tools; other configure-tier commands are rule commands.
             return info.Tier switch
             {
-                "configure" => name.StartsWith("analytics", StringComparison.Ordinal)
+                ApiTiers.Configure => name.StartsWith("analytics", StringComparison.Ordinal)
                     ? ToolResults.Error(
                         $"'{name}' changes the Analytics configuration: " +
                         $"use the create_analytics_* / update_analytics_* / delete_analytics_* tools, not the generic API tools.")
                     : ToolResults.Error(
                         $"'{name}' creates or removes rules: use create_rule / list_rules / delete_rule, not the generic API tools."),
-                "control" => ToolResults.Error($"'{name}' changes state: call it with control_api, not query_api."),
+                ApiTiers.Control => ToolResults.Error($"'{name}' changes state: call it with control_api, not query_api."),
                 _ => ToolResults.Error($"'{name}' is a read command: call it with query_api.")
             };
         }

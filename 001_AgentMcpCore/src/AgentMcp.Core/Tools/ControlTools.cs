@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Text.Json;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
+using AgentMcp.Core.Model;
 using AgentMcp.Core.Services;
 
 namespace AgentMcp.Core.Tools;
@@ -91,7 +92,7 @@ public sealed class ControlTools
                 "This connection was authorized for read-only access. control_api needs the 'agentdvr:control' " +
                 "scope; reconnect and grant control access to use it."));
 
-        return ApiCalls.RunAsync(_provider, "control", server, cmd, device, args, body, ct);
+        return ApiCalls.RunAsync(_provider, ApiTiers.Control, server, cmd, device, args, body, ct);
     }
 
     private static CallToolResult NotAllowed() => ToolResults.Error(

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using AgentMcp.Core.Client;
 using AgentMcp.Core.Model;
+using AgentMcp.Core.Prompts;
 using AgentMcp.Core.Services;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
@@ -262,7 +263,7 @@ public sealed class ReadTools
         [Description("Continuation token from a previous call.")]
         string? page_token = null,
         [Description("Rows per page, 1-50. Default 50.")]
-        int limit = 50,
+        int limit = DefaultEventLimit,
         [Description("Only recordings tagged with these detection labels: objects ('person','car','dog'), "
             + "face names, number plates, sound labels, or the user's own tags. Lower case. A recording only "
             + "has a label if that detector was running on the camera at the time - no match does not prove it "
@@ -684,7 +685,7 @@ public sealed class ReadTools
             {
                 tile = i + 1,
                 time = ToolResults.LocalTime(t.Time),
-                id = t.Filename is null ? null : AgentMcp.Core.Model.EventIdCodec.Encode(cam.Ot, cam.Oid, t.Filename),
+                id = t.Filename is null ? null : EventIdCodec.Encode(cam.Ot, cam.Oid, t.Filename),
                 gap = t.Ok ? null : (bool?)true,
             }).ToArray(),
         });
@@ -986,17 +987,17 @@ public sealed class ReadTools
         [Description("Server id or name when there is more than one.")]
         string? server = null)
     {
-        var text = AgentMcp.Core.Prompts.AgentPrompts.Expand(workflow, camera, hours, date, server);
+        var text = AgentPrompts.Expand(workflow, camera, hours, date, server);
         if (text is null)
         {
-            var exists = AgentMcp.Core.Prompts.AgentPrompts.Catalog.Any(
+            var exists = AgentPrompts.Catalog.Any(
                 w => w.Name.Equals((workflow ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
             return Task.FromResult(ToolResults.Json(new
             {
                 note = string.IsNullOrWhiteSpace(workflow) ? null : exists
                     ? $"'{workflow}' needs 'camera'."
                     : $"Unknown workflow '{workflow}'.",
-                workflows = AgentMcp.Core.Prompts.AgentPrompts.Catalog.Select(
+                workflows = AgentPrompts.Catalog.Select(
                     w => new { name = w.Name, description = w.Description }).ToArray(),
             }));
         }
@@ -1036,7 +1037,7 @@ public sealed class ReadTools
         string? body = null,
         CancellationToken ct = default)
     {
-        return ApiCalls.RunAsync(_provider, "read", server, cmd, device, args, body, ct);
+        return ApiCalls.RunAsync(_provider, ApiTiers.Read, server, cmd, device, args, body, ct);
     }
 
     // ------------------------------------------------------------------
@@ -1086,8 +1087,7 @@ public sealed class ReadTools
                 return new AnalyticsBasics(ToolResults.Failure(dev, s.ServerId), null, null, null, null, null);
             }
 
-            // Object type 2 is a camera.
-            if (dev.Value.Ot != 2)
+            if (dev.Value.Ot != ObjectTypes.Camera)
             {
                 return new AnalyticsBasics(ToolResults.Error(
                     $"'{device}' is not a camera: Analytics counts on cameras."), null, null, null, null, null);
@@ -1549,30 +1549,29 @@ public sealed class ReadTools
             return ToolResults.Error(AnalyticsProblem(countersProblem));
         }
 
-        var traps = (counters.Value?["traps"] as JsonArray) ?? [];
-        var traps2 = traps.OfType<JsonObject>().ToList();
+        var traps = ((counters.Value?["traps"] as JsonArray) ?? []).OfType<JsonObject>().ToList();
 
         // A name that matches nothing is worth answering: a typo would otherwise look like
         // "nothing has been timed".
         var wanted = (measurement ?? "").Trim();
         if (wanted.Length > 0)
         {
-            var match = traps2.Where(t => string.Equals(TrapName(t), wanted, StringComparison.OrdinalIgnoreCase)).ToList();
+            var match = traps.Where(t => string.Equals(TrapName(t), wanted, StringComparison.OrdinalIgnoreCase)).ToList();
             if (match.Count == 0)
             {
-                var known = traps2.Count > 0
+                var message = traps.Count > 0
                     ? $"There is no speed measurement called '{wanted}'. There are: "
-                      + string.Join(", ", traps2.Select(t => "'" + TrapName(t) + "'")) + "."
+                      + string.Join(", ", traps.Select(t => "'" + TrapName(t) + "'")) + "."
                     : "No speed measurement is set up on this server. They are made under Analytics > Counters "
                       + "in the web UI: two counting lines on one camera and the distance between them.";
-                return ToolResults.Error(known);
+                return ToolResults.Error(message);
             }
 
-            traps2 = match;
+            traps = match;
         }
 
         var reads = new Dictionary<string, JsonNode?>();
-        foreach (var t in traps2)
+        foreach (var t in traps)
         {
             var id = t["id"]?.ToString() ?? "";
             if (id.Length == 0)
@@ -1615,7 +1614,7 @@ public sealed class ReadTools
             ["from"] = ToolResults.LocalTime(fromTime),
             ["to"] = ToolResults.LocalTime(toTime),
         };
-        if (traps2.Count == 0)
+        if (traps.Count == 0)
         {
             result["note"] = "No speed measurement is set up on this server. They are made under "
                 + "Analytics > Counters in the web UI: two counting lines on one camera and the distance "
@@ -1820,19 +1819,19 @@ public sealed class ReadTools
             query["label"] = who;
         }
 
-        var known = await s.CallApiAsync(convCmd, query: query, ct: ct);
-        if (!known.IsOk)
+        var conversion = await s.CallApiAsync(convCmd, query: query, ct: ct);
+        if (!conversion.IsOk)
         {
-            return ToolResults.Failure(known, s.ServerId);
+            return ToolResults.Failure(conversion, s.ServerId);
         }
 
-        var knownError = AnalyticsShaping.ErrorOf(known.Value);
-        if (knownError is not null)
+        var conversionError = AnalyticsShaping.ErrorOf(conversion.Value);
+        if (conversionError is not null)
         {
-            return ToolResults.Error(AnalyticsProblem(knownError));
+            return ToolResults.Error(AnalyticsProblem(conversionError));
         }
 
-        var readings = AnalyticsShaping.Conversion(known.Value,
+        var readings = AnalyticsShaping.Conversion(conversion.Value,
             ms => ToolResults.LocalTime(DateTimeOffset.FromUnixTimeMilliseconds(ms)));
         var result = new JsonObject
         {

@@ -316,9 +316,9 @@ public sealed class RuleTools
         string? evaluation = null;
         if (gated)
         {
-            int ph = ai_calls_per_hour is > 0 ? ai_calls_per_hour.Value : 30;
+            int aiCallsPerHour = ai_calls_per_hour is > 0 ? ai_calls_per_hour.Value : 30;
             evaluation = !(timedRule || intervalRule)
-                ? $"This rule asks the vision AI a question every time '{@event}' fires on {(scoped ? scope!.Trim() : string.Join(", ", names))} (at most {ph} calls per hour). " +
+                ? $"This rule asks the vision AI a question every time '{@event}' fires on {(scoped ? scope!.Trim() : string.Join(", ", names))} (at most {aiCallsPerHour} calls per hour). " +
                   "Tell the user it costs an AI call per trigger and that small details (exact car model, colour at night on infrared) are not always reliable."
                 : $"This rule looks at {(scoped ? scope!.Trim() : string.Join(", ", names))} {(timedRule ? $"at {at_time}" : $"every {every_minutes} minutes")} and asks the vision AI the question - one AI call each time it runs{(intervalRule ? every_minutes > 60 ? $", about {1440 / every_minutes} a day" : $", about {Math.Max(1, 60 / every_minutes!.Value)} an hour" : "")}. " +
                   $"It acts only on a clear {act_on.ToUpperInvariant()}; if the AI cannot tell (dark, infrared, view blocked) nothing happens. Tell the user.";
@@ -671,7 +671,7 @@ public sealed class RuleTools
         {
             var resolvedDevice = await service.ResolveDeviceAsync(device!, ct);
             if (!resolvedDevice.IsOk) return ToolResults.Failure(resolvedDevice, service.ServerId);
-            if (resolvedDevice.Value.Ot != 2)
+            if (resolvedDevice.Value.Ot != ObjectTypes.Camera)
                 return ToolResults.Error($"'{device}' is not a camera: Analytics counts on cameras.");
             cameraId = resolvedDevice.Value.Oid;
             cameraName = resolvedDevice.Value.Name;
@@ -704,8 +704,8 @@ public sealed class RuleTools
 
         var rule = AnalyticsShaping.Alerts(new JsonObject { ["alerts"] = new JsonArray(made.DeepClone()) }, 0, _ => "")["rules"]?[0]?.DeepClone();
 
-        var atLeast = made["type"]?.ToString();
-        var creating = atLeast is "zonecount" or "queue" or "occupancy";
+        var alertType = made["type"]?.ToString();
+        var raisedOnce = alertType is "zonecount" or "queue" or "occupancy";
 
         var result = new JsonObject
         {
@@ -716,7 +716,7 @@ public sealed class RuleTools
             result["preview"] = "Nothing was created. Read it back to the user, then call again without preview.";
         result["about"] = about;
         result["alert"] = rule;
-        result["repeats"] = creating
+        result["repeats"] = raisedOnce
             ? $"Raised once when it has been true for {made["hold"]} seconds, and not again until it has stopped being true."
             : $"Raised each time it happens, at most once every {made["cooldown"]} seconds.";
         if (!preview)
@@ -779,7 +779,7 @@ public sealed class RuleTools
             return ToolResults.Error("device is required: the camera both lines are on.");
         var d = await service.ResolveDeviceAsync(device, ct);
         if (!d.IsOk) return ToolResults.Failure(d, service.ServerId);
-        if (d.Value.Ot != 2)
+        if (d.Value.Ot != ObjectTypes.Camera)
             return ToolResults.Error($"'{device}' is not a camera: counting lines are on cameras.");
 
         var have = await service.CallApiAsync(readCmd, ct: ct);
@@ -925,7 +925,7 @@ public sealed class RuleTools
 
             var device = await service.ResolveDeviceAsync(camera, ct);
             if (!device.IsOk) return (wanted, ToolResults.Failure(device, service.ServerId));
-            if (device.Value.Ot != 2)
+            if (device.Value.Ot != ObjectTypes.Camera)
                 return (wanted, ToolResults.Error($"'{camera}' is not a camera: counting lines are on cameras."));
 
             wanted.Add(new AnalyticsShaping.CounterLine(device.Value.Oid, device.Value.Name,
@@ -1001,9 +1001,9 @@ public sealed class RuleTools
         var (id, which, stored, problem) = AnalyticsShaping.FindCounter(have.Value, name, kind);
         if (id is null) return ToolResults.Error(problem!);
 
-        var aboutIt = alertsCmd is null ? null : await service.CallApiAsync(alertsCmd, ct: ct);
-        var watching = aboutIt is { } && aboutIt.IsOk
-            ? AnalyticsShaping.AlertsAbout(aboutIt.Value, id)
+        var alerts = alertsCmd is null ? null : await service.CallApiAsync(alertsCmd, ct: ct);
+        var watching = alerts is { } && alerts.IsOk
+            ? AnalyticsShaping.AlertsAbout(alerts.Value, id)
             : new List<string>();
 
         var deleted = await service.CallApiAsync(deleteCmd,
@@ -1318,14 +1318,14 @@ public sealed class RuleTools
         var row = new JsonObject { ["date"] = moment };
         if (amount is { } a) row["amount"] = a;
         if (transactions is { } t) row["transactions"] = t;
-        var asked2 = new JsonObject
+        var request = new JsonObject
         {
             ["set"] = target?["id"]?.ToString() ?? asked,
             ["step"] = step,
             ["unit"] = (currency ?? "").Trim(),
             ["rows"] = new JsonArray(row),
         };
-        var wrote = await service.CallApiAsync(addCmd, lines: asked2.ToJsonString(), ct: ct);
+        var wrote = await service.CallApiAsync(addCmd, lines: request.ToJsonString(), ct: ct);
         if (!wrote.IsOk) return ToolResults.Failure(wrote, service.ServerId);
         {
             var error = AnalyticsShaping.ErrorOf(wrote.Value);
