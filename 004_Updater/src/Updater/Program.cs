@@ -43,9 +43,7 @@ internal class Program
 
             if (!isWindows7 || !is64)
             {
-                var os = args[0];
-
-                switch (os)
+                switch (args[0])
                 {
                     case "-plugins":
                         InstallPlugins();
@@ -84,7 +82,7 @@ internal class Program
             }
         }
 
-        if ((_startTray) & (!_service))
+        if (_startTray && !_service)
         {
             Log("Start tray app");
             try
@@ -224,8 +222,7 @@ internal class Program
     {
         get
         {
-            var p = AppContext.BaseDirectory;
-            return p;
+            return AppContext.BaseDirectory;
         }
     }
 
