@@ -9,7 +9,7 @@ using ModelContextProtocol.Protocol;
 
 namespace AgentMcp.Tests;
 
-/// <summary>Issue 5: what the rule and Analytics tools rest on that their own tests don't reach - an Agent
+/// <summary>What the rule and Analytics tools rest on that their own tests don't reach - an Agent
 /// without the rules feature, and a connection that may not configure. The tools are built in-process.</summary>
 public sealed class AllowedTests : IDisposable
 {

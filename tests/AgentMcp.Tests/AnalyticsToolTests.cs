@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace AgentMcp.Tests;
 
-/// <summary>Issue 5: the Analytics readers through the MCP server program, against the stand-in's seeded
+/// <summary>The Analytics readers through the MCP server program, against the stand-in's seeded
 /// Front Door (line Entrance, zones Porch and Path) and Driveway (lines Gate and Garage end, a speed trap).</summary>
 public class AnalyticsReadTests(McpServer server) : IClassFixture<McpServer>
 {
@@ -130,7 +130,7 @@ public class AnalyticsReadTests(McpServer server) : IClassFixture<McpServer>
     }
 }
 
-/// <summary>Issue 5: the Analytics tools that change the set-up, each checked through the readers afterwards.</summary>
+/// <summary>The Analytics tools that change the set-up, each checked through the readers afterwards.</summary>
 public class AnalyticsChangeTests(McpServer server) : IClassFixture<McpServer>
 {
     private async Task<List<string>> Names(string list) => (await server.Json("get_analytics_setup")).A(list).Select(e => e.S("name")).ToList();

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace AgentMcp.Tests;
 
 /// <summary>
-/// Issue 6: AgentService over RelayAgentClient, with the locator handed in by the caller and the stand-in
+/// AgentService over RelayAgentClient, with the locator handed in by the caller and the stand-in
 /// as the comms node holding the Agent's connection (relay-wide authentication on).
 /// </summary>
 public sealed class RelayTests : IDisposable

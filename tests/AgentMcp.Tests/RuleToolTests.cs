@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace AgentMcp.Tests;
 
-/// <summary>Issue 5: the rule tools through the MCP server program. The stand-in starts with one rule of its own.</summary>
+/// <summary>The rule tools through the MCP server program. The stand-in starts with one rule of its own.</summary>
 public class RuleToolTests(McpServer server) : IClassFixture<McpServer>
 {
     /// <summary>list_rules by ident, each without the stored actions.</summary>

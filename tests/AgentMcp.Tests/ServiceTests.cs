@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AgentMcp.Tests;
 
-/// <summary>Issue 3: AgentService's own rules (device references, finding a recording by its id), over
+/// <summary>AgentService's own rules (device references, finding a recording by its id), over
 /// LocalHttpAgentClient against the stand-in.</summary>
 public sealed class ServiceTests : IDisposable
 {
