@@ -290,7 +290,7 @@ namespace RTC
             double minOwdMs = double.MaxValue;
             double maxOwdMs = double.MinValue;
             
-            long MAX_SEND_AGE_TICKS = (long)10 * Stopwatch.Frequency;
+            long MAX_SEND_AGE_TICKS = 10 * Stopwatch.Frequency;
             
             long nowTicks = Stopwatch.GetTimestamp();
             long referenceTimeUs = (long)feedback.ReferenceTime * 64000L; // 64ms per TWCC tick

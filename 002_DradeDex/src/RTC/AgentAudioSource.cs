@@ -37,7 +37,7 @@ namespace RTC
         private SourceErrorDelegate OnAudioSourceError;
 
         private int _receiveBufferOffset = 0;
-        private readonly Channel<(uint rtpTimestamp, Memory<short> sample)> _audioChannel;
+        private readonly Channel<(uint rtpDuration, Memory<short> sample)> _audioChannel;
         // Reused silence-send scratch buffers — allocated once on first use.
         // Safe because SendSilenceAsync only runs from ConsumeAudioChannel,
         // which is the sole caller, and the handler is awaited before the
@@ -327,11 +327,11 @@ namespace RTC
             }
         }
 
-        private async Task EncodeAndSendAsync((uint rtpTimestamp, Memory<short> sample) rawAudio)
+        private async Task EncodeAndSendAsync((uint rtpDuration, Memory<short> sample) rawAudio)
         {
             short[] rawAudioBuffer = null;
             short[] preparedAudioBuffer = null;
-            byte[] encodedReceiveBuffer = null;
+            byte[] encodedBuffer = null;
             try
             {
                 if (MemoryMarshal.TryGetArray((ReadOnlyMemory<short>)rawAudio.sample, out var arraySegment))
@@ -341,15 +341,15 @@ namespace RTC
 
                 if (Stopwatch.GetTimestamp() < Interlocked.Read(ref _duckUntilTimestamp))
                 {
-                    var d = rawAudio.sample.Span;
+                    var samples = rawAudio.sample.Span;
                     if (TALK_DUCK_GAIN <= 0f)
                     {
-                        d.Clear();
+                        samples.Clear();
                     }
                     else
                     {
-                        for (int i = 0; i < d.Length; i++)
-                            d[i] = (short)(d[i] * TALK_DUCK_GAIN);
+                        for (int i = 0; i < samples.Length; i++)
+                            samples[i] = (short)(samples[i] * TALK_DUCK_GAIN);
                     }
                 }
 
@@ -361,19 +361,19 @@ namespace RTC
                     audioSpan = new ReadOnlySpan<short>(prepared.buffer, 0, prepared.length);
                 }
 
-                encodedReceiveBuffer = ArrayPool<byte>.Shared.Rent(4096);
+                encodedBuffer = ArrayPool<byte>.Shared.Rent(4096);
                 int encodedSampleLength;
                 lock (_encoderLock)
                 {
-                    encodedSampleLength = _audioEncoder.EncodeAudio(audioSpan, encodedReceiveBuffer, _currentSelectedAudioFormat);
+                    encodedSampleLength = _audioEncoder.EncodeAudio(audioSpan, encodedBuffer, _currentSelectedAudioFormat);
                 }
 
                 if (encodedSampleLength > 0 && OnAudioSourceEncodedSample != null)
                 {
-                    var encodedMemory = new ReadOnlyMemory<byte>(encodedReceiveBuffer, 0, encodedSampleLength);
+                    var encodedMemory = new ReadOnlyMemory<byte>(encodedBuffer, 0, encodedSampleLength);
                     // Await handler — the emitter loop must not outrun the
                     // send pipeline; pacing happens in the host RTP route.
-                    await OnAudioSourceEncodedSample(rawAudio.rtpTimestamp, encodedMemory).ConfigureAwait(false);
+                    await OnAudioSourceEncodedSample(rawAudio.rtpDuration, encodedMemory).ConfigureAwait(false);
                 }
             }
             catch (Exception encErr)
@@ -390,9 +390,9 @@ namespace RTC
                 {
                     ArrayPool<short>.Shared.Return(preparedAudioBuffer);
                 }
-                if (encodedReceiveBuffer != null)
+                if (encodedBuffer != null)
                 {
-                    ArrayPool<byte>.Shared.Return(encodedReceiveBuffer);
+                    ArrayPool<byte>.Shared.Return(encodedBuffer);
                 }
             }
         }

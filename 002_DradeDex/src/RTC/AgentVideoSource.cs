@@ -25,7 +25,7 @@ namespace RTC
         private EventHandler VideoStarted;
 
         private readonly Lock _disposeLock = new();
-        private long _lastTime;
+        private long _lastEncodeMs;
         private long _lastPausedEncodeMs;
         private long _lastStatsMs;
         private readonly Stopwatch _stopwatch = new();
@@ -48,7 +48,7 @@ namespace RTC
             _stopwatch.Start();
         }
 
-        public System.Collections.Generic.List<VideoFormat> GetVideoSourceFormats() => _formatManager.GetSourceFormats();
+        public List<VideoFormat> GetVideoSourceFormats() => _formatManager.GetSourceFormats();
 
         public void SetVideoSourceFormat(VideoFormat videoFormat)
         {
@@ -103,26 +103,26 @@ namespace RTC
 
             // RTP timestamp increment at the 90 kHz video clock, from the time
             // elapsed since the last encoded frame.
-            uint duration = _lastTime == 0
+            uint duration = _lastEncodeMs == 0
                 ? (uint)(1000 / Math.Max(1, Framerate))
-                : (uint)(now - _lastTime);
+                : (uint)(now - _lastEncodeMs);
             if (duration == 0) duration = 1;
 
-            uint timestamp = duration * 90;
+            uint rtpDuration = duration * 90;
 
-            if (frame == IntPtr.Zero) return timestamp;
+            if (frame == IntPtr.Zero) return rtpDuration;
 
             // Reject obviously malformed raw frames before handing them to FFmpeg.
             if (resolution.Width < 16 || resolution.Height < 16 ||
                 resolution.Width > 8192 || resolution.Height > 8192 ||
                 stride <= 0)
-                return timestamp;
+                return rtpDuration;
 
             // Paused: still encode a frame every ~500 ms so the peer's decoder
             // stays warm.
             if (_isPaused)
             {
-                if (now - _lastPausedEncodeMs < 500) return timestamp;
+                if (now - _lastPausedEncodeMs < 500) return rtpDuration;
                 _lastPausedEncodeMs = now;
             }
 
@@ -152,7 +152,7 @@ namespace RTC
                     Log?.Invoke("warn", $"Video send path backpressured ({why}) — skipped {_backlogSkipCount} frame(s) to stay live. Check the selected ICE candidate pair (TURN relay?) and uplink.");
                     _backlogSkipCount = 0;
                 }
-                return timestamp;
+                return rtpDuration;
             }
 
             VideoStarted?.Invoke(this, EventArgs.Empty);
@@ -193,8 +193,8 @@ namespace RTC
 
                             if (encodedLength > 0)
                             {
-                                _lastTime = now;
-                                var sendTask = OnVideoSourceEncodedSample?.Invoke(timestamp, new ReadOnlyMemory<byte>(data, 0, encodedLength));
+                                _lastEncodeMs = now;
+                                var sendTask = OnVideoSourceEncodedSample?.Invoke(rtpDuration, new ReadOnlyMemory<byte>(data, 0, encodedLength));
                                 _lastSendTask = sendTask;
                                 _lastSendStartMs = now;
                                 if (sendTask != null && !sendTask.IsCompleted)
@@ -219,7 +219,7 @@ namespace RTC
 
             }
 
-            return timestamp;
+            return rtpDuration;
         }
 
         public void Dispose()

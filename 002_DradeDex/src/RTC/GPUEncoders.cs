@@ -22,7 +22,7 @@ unsafe static class GPUEncoders
     public static AVCodecContext* Init(FFmpegVideoEncoder owner, string encoder, int width, int height, int fps, out AVFrame* hwFrame, out AVHWDeviceType hwType)
     {
         hwFrame = null;
-        hwType = 0;
+        hwType = AVHWDeviceType.AV_HWDEVICE_TYPE_NONE;
 
         bool isVaapi = !string.IsNullOrEmpty(encoder) && encoder.Contains("vaapi");
 
@@ -32,7 +32,7 @@ unsafe static class GPUEncoders
             return null;
         }
 
-        bool firstLowPower = _vaapiLowPower == -1; // Only the probing caller records a failure.
+        bool firstProbe = _vaapiLowPower == -1; // Only the probing caller records a failure.
         bool lowPower = _vaapiLowPower != 0;
         AVCodecContext* context = TryBuildOpen(owner, encoder, width, height, fps, lowPower, out hwFrame, out hwType, out bool openFailed, out bool dynamicRejected);
         if (context != null)
@@ -61,7 +61,7 @@ unsafe static class GPUEncoders
                 _vaapiLowPower = !lowPower ? 1 : 0;
                 return context;
             }
-            if (firstLowPower && openFailed)
+            if (firstProbe && openFailed)
                 _vaapiLowPower = -2;
         }
         return null;
@@ -77,7 +77,7 @@ unsafe static class GPUEncoders
         openFailed = false;
         dynamicRejected = false;
         hwFrame = null;
-        hwType = 0;
+        hwType = AVHWDeviceType.AV_HWDEVICE_TYPE_NONE;
         if (owner == null || string.IsNullOrWhiteSpace(encoder) || width <= 0 || height <= 0 || fps <= 0)
             return null;
 
@@ -121,19 +121,19 @@ unsafe static class GPUEncoders
             ffmpeg.av_opt_set_int(ctx->priv_data, "cbr_padding", 1, 0);
 
             // Balanced buffer (1.5x bitrate)
-            ctx->rc_buffer_size = (int)(bitRate + bitRate/2);
+            ctx->rc_buffer_size = bitRate + bitRate/2;
         }
         else if (encoder.Contains("qsv"))
         {
             ffmpeg.av_opt_set_int(ctx->priv_data, "async_depth", 1, 0);
             ffmpeg.av_opt_set(ctx->priv_data, "forced_idr", "1", 0);
             ffmpeg.av_opt_set_int(ctx->priv_data, "repeat_pps", 1, 0);
-            ffmpeg.av_opt_set_int(ctx->priv_data, "bufsize", (long)(bitRate * 2), 0);
-            ctx->rc_buffer_size = (int)(bitRate * 2);
+            ffmpeg.av_opt_set_int(ctx->priv_data, "bufsize", bitRate * 2, 0);
+            ctx->rc_buffer_size = bitRate * 2;
         }
         else if (encoder.Contains("vaapi"))
         {
-            ctx->rc_buffer_size = (int)(bitRate * 4);
+            ctx->rc_buffer_size = bitRate * 4;
             ffmpeg.av_opt_set_int(ctx->priv_data, "async_depth", 1, 0);
             if (vaapiLowPower) // Some hardware supports only one of the full and low-power entrypoints
                 ffmpeg.av_opt_set_int(ctx->priv_data, "low_power", 1, 0);
@@ -148,7 +148,7 @@ unsafe static class GPUEncoders
             ffmpeg.av_opt_set_int(ctx->priv_data, "log_to_dbg", 0, 0); // disable AMF's noisy debug spew
 
             // Balanced buffer (1.5x bitrate)
-            ctx->rc_buffer_size = (int)(bitRate + bitRate / 2);
+            ctx->rc_buffer_size = bitRate + bitRate / 2;
 
             // Force consistent bitrate delivery
             ffmpeg.av_opt_set_int(ctx->priv_data, "forced_idr", 1, 0);
@@ -177,7 +177,7 @@ unsafe static class GPUEncoders
                 case "h264_amf":
                 default:
                     hwFrame = null; // software frame path or accelerator manages the pixel format itself
-                    hwType = 0;
+                    hwType = AVHWDeviceType.AV_HWDEVICE_TYPE_NONE;
                     break;
             }
         }
@@ -203,7 +203,7 @@ unsafe static class GPUEncoders
         return ctx;
     }
 
-    static AVFrame* ConfigureEncoder(AVCodecContext* _videoCodecContext, string name, out AVHWDeviceType hwType, out bool dynamicPool)
+    static AVFrame* ConfigureEncoder(AVCodecContext* ctx, string name, out AVHWDeviceType hwType, out bool dynamicPool)
     {
         dynamicPool = false;
         AVPixelFormat pixelFormat;
@@ -225,6 +225,6 @@ unsafe static class GPUEncoders
                 throw new ApplicationException("Unsupported Encoder: " + name);
         }
 
-        return GPUSetup.AttachHwFrames(_videoCodecContext, name, hwType, pixelFormat, null, out dynamicPool, null);
+        return GPUSetup.AttachHwFrames(ctx, name, hwType, pixelFormat, null, out dynamicPool, null);
     }
 }

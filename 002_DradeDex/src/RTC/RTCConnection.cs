@@ -72,7 +72,7 @@ namespace RTC
 
             try
             {
-                _pc = new RTCPeerConnection(config, 0, (PortRange)null, false);
+                _pc = new RTCPeerConnection(config, 0, null, false);
             }
             catch (Exception ex)
             {
@@ -110,8 +110,7 @@ namespace RTC
                 null,
                 videoExtensions);
             Random random = new Random();
-            uint vssrc = (uint)random.Next(1, int.MaxValue);
-            vidTrack.Ssrc = vssrc;
+            vidTrack.Ssrc = (uint)random.Next(1, int.MaxValue);
             _pc.addTrack(vidTrack);
 
             MediaStreamTrack audTrack = new MediaStreamTrack(
@@ -121,8 +120,7 @@ namespace RTC
                 MediaStreamStatusEnum.SendOnly,
                 null,
                 audioExtensions);
-            uint assrc = (uint)random.Next(1, int.MaxValue);
-            audTrack.Ssrc = assrc;
+            audTrack.Ssrc = (uint)random.Next(1, int.MaxValue);
             _pc.addTrack(audTrack);
 
             // Hook up events
@@ -190,7 +188,7 @@ namespace RTC
             }
         }
 
-        private void BitrateController_OnBitrateChange(object obj, BitrateUpdateEventArgs args)
+        private void BitrateController_OnBitrateChange(object sender, BitrateUpdateEventArgs args)
         {
             _ffmpegEncoder.AdjustStream(args.Bitrate);
             _pc?.VideoStream?.SetVideoPacingRate(args.Bitrate);
@@ -209,9 +207,9 @@ namespace RTC
                 {
                     await _pc.SendVideoAsync(duration, sample).ConfigureAwait(false);
                 }
-                catch (Exception dex)
+                catch (Exception ex)
                 {
-                    Logger?.Invoke("debug", $"SendVideo: {dex.Message}");
+                    Logger?.Invoke("debug", $"SendVideo: {ex.Message}");
                 }
             }
         }
@@ -224,9 +222,9 @@ namespace RTC
                 {
                     await _pc.SendAudioAsync(duration, sample).ConfigureAwait(false);
                 }
-                catch (Exception dex)
+                catch (Exception ex)
                 {
-                    Logger?.Invoke("debug", $"SendAudio: {dex.Message}");
+                    Logger?.Invoke("debug", $"SendAudio: {ex.Message}");
                 }
             }
         }
@@ -332,21 +330,21 @@ namespace RTC
             }
         }
 
-        private void Pc_OnReceiveReport(System.Net.IPEndPoint re, SDPMediaTypesEnum media, RTCPCompoundPacket rr)
+        private void Pc_OnReceiveReport(IPEndPoint remoteEndPoint, SDPMediaTypesEnum mediaType, RTCPCompoundPacket report)
         {
             // TWCC drives our bandwidth controller. Each compound packet can contain
             // multiple TWCC feedback reports -- drain them all.
-            if (rr.TWCCFeedbacks.Count > 0)
+            if (report.TWCCFeedbacks.Count > 0)
             {
                 TwccSentPacketTracker tracker = _pc?.VideoStream?.TwccSentPackets;
-                foreach (RTCPTWCCFeedback twcc in rr.TWCCFeedbacks)
+                foreach (RTCPTWCCFeedback twcc in report.TWCCFeedbacks)
                 {
                     _bitrateController?.ProcessFeedback(twcc, tracker);
                 }
             }
 
             // Keyframe requests (PLI / FIR) force an encoder keyframe so the receiver recovers.
-            RTCPFeedback psfb = rr.Feedback;
+            RTCPFeedback psfb = report.Feedback;
             if (psfb == null) return;
             switch (psfb.Header.PacketType)
             {
@@ -516,13 +514,13 @@ namespace RTC
             }
 
             Logger?.Invoke("debug", "Added remote ICE candidate.");
-            RTCIceCandidateInit resp = new()
+            RTCIceCandidateInit candidateInit = new()
             {
                 candidate = candidate,
                 sdpMid = sdpMid,
                 sdpMLineIndex = (ushort)sdpMLineIndex,
             };
-            _pc.addIceCandidate(resp);
+            _pc.addIceCandidate(candidateInit);
         }
 
         public void Stop(string reason)
